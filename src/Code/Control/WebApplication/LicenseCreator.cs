@@ -94,6 +94,7 @@ namespace Brimerel.Exactive.Licensing.WebApplication
 			{
 				this.CreateNewLicense(1, DateTime.Now);
 				KeyLoader.SetLicenseInformation(this.m_tx.KeyNumber, value, null, this.m_applicationBaseName);
+				this.m_tx = null;
 			}
 		}
 	}
