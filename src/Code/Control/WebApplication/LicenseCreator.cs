@@ -10,11 +10,11 @@ namespace Brimerel.Exactive.Licensing.WebApplication
 		ISigner m_t1;
 		ISigner m_tx;
 
-		string m_applicationBaseName;
+		string m_registryPath;
 		
-		internal LicenseCreator(string applicationBaseName)
+		internal LicenseCreator(string registryPath)
 		{
-			this.m_applicationBaseName = applicationBaseName;
+			this.m_registryPath = registryPath;
 		}
 
 		private List<int> KeyNumbers
@@ -23,7 +23,7 @@ namespace Brimerel.Exactive.Licensing.WebApplication
 			{
 				if (this.m_keyNumbers == null)
 				{
-					this.m_keyNumbers = new List<int>(KeyLoader.EnumKeys(this.m_applicationBaseName));
+					this.m_keyNumbers = new List<int>(KeyLoader.EnumKeys(this.m_registryPath));
 				}
 				return this.m_keyNumbers;
 			}
@@ -37,7 +37,7 @@ namespace Brimerel.Exactive.Licensing.WebApplication
 				{
 					throw new NotSupportedException("No private key for T1 licenses has been deposited.");
 				}
-				this.m_t1 = KeyLoader.LoadKey(1, this.m_applicationBaseName);
+				this.m_t1 = KeyLoader.LoadKey(1, this.m_registryPath);
 			}
 			return RegularSigner.Sign(id, new List<string>(requestedLicenses), timeout, "Exactive", "", TimeSpan.FromMinutes(5), this.m_t1);
 		}
@@ -62,7 +62,7 @@ namespace Brimerel.Exactive.Licensing.WebApplication
 				{
 					throw new NotSupportedException("No private key beside T1 licenses has been deposited.");
 				}
-				this.m_tx = KeyLoader.LoadKey(t.Value, this.m_applicationBaseName);
+				this.m_tx = KeyLoader.LoadKey(t.Value, this.m_registryPath);
 			}
 			var family = this.m_tx.Family;
 			if (String.IsNullOrEmpty(family))
@@ -93,7 +93,7 @@ namespace Brimerel.Exactive.Licensing.WebApplication
 			set
 			{
 				this.CreateNewLicense(1, DateTime.Now);
-				KeyLoader.SetLicenseInformation(this.m_tx.KeyNumber, value, null, this.m_applicationBaseName);
+				KeyLoader.SetLicenseInformation(this.m_tx.KeyNumber, value, null, this.m_registryPath);
 				this.m_tx = null;
 			}
 		}
