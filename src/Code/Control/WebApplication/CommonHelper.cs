@@ -165,14 +165,14 @@ namespace Brimerel.Exactive.Licensing.WebApplication
 					, true);
 			}
 
-			var identity = this.m_page.Page.User;
-			if (identity != null && identity.Identity.IsAuthenticated)
+			var user = this.m_page.Page.User;
+			if (user != null && user.Identity.IsAuthenticated)
 			{
-				if (identity.Identity.AuthenticationType == "NTLM" || identity.Identity.AuthenticationType == "Negotiate")
+				if (user.Identity.AuthenticationType == "NTLM" || user.Identity.AuthenticationType == "Negotiate")
 				{
 					foreach (var group in this.m_masterWebAccesses)
 					{
-						if (identity.IsInRole(group))
+						if (user.IsInRole(group))
 						{
 							this.IsMaster = true;
 							this.IsUser = true;
@@ -180,7 +180,7 @@ namespace Brimerel.Exactive.Licensing.WebApplication
 					}
 					foreach (var group in this.m_userWebAccesses)
 					{
-						if (identity.IsInRole(group))
+						if (user.IsInRole(group))
 						{
 							this.IsUser = true;
 						}

@@ -50,12 +50,12 @@ namespace Brimerel.Exactive.Licensing.WebApplication
 				this.LabelCurrentLicense.CssClass = "Error";
 			}
 
-			var identity = this.Page.User;
+			var user = this.Page.User;
 			if (!this.m_helper.IsUser)
 			{
-				if (identity != null && identity.Identity != null)
+				if (user != null && user.Identity != null)
 				{
-					this.Warning.Text = this.m_helper.ToHtml("User identity: type=" + identity.Identity.AuthenticationType + ", authenticated=" + identity.Identity.IsAuthenticated + ", name=" + identity.Identity.Name);
+					this.Warning.Text = this.m_helper.ToHtml("User identity: type=" + user.Identity.AuthenticationType + ", authenticated=" + user.Identity.IsAuthenticated + ", name=" + user.Identity.Name);
 				}
 				this.MultiView.SetActiveView(this.UnprivilegedUserView);
 			}
