@@ -29,7 +29,7 @@ namespace Brimerel.Exactive.Licensing.WebApplication
 				"Licensing.WebApplication." + this.ApplicationBaseName + ".Actions.log.txt");
 			try
 			{
-				using (var key = Registry.CurrentUser.OpenSubKey(System.IO.Path.Combine(this.InfoPath, this.ApplicationBaseName)))
+				using (var key = Registry.CurrentUser.OpenSubKey(Path.Combine(this.InfoPath, this.ApplicationBaseName)))
 				{
 					if (key != null)
 					{
@@ -72,7 +72,7 @@ namespace Brimerel.Exactive.Licensing.WebApplication
 			{
 				if (this.m_licenseCreator == null)
 				{
-					this.m_licenseCreator = new LicenseCreator(System.IO.Path.Combine(this.InfoPath, this.ApplicationBaseName));
+					this.m_licenseCreator = new LicenseCreator(Path.Combine(this.InfoPath, this.ApplicationBaseName));
 				}
 				return this.m_licenseCreator;
 			}
@@ -191,10 +191,9 @@ namespace Brimerel.Exactive.Licensing.WebApplication
 
 		public String ToHtml(String source) {
 			var outText = new StringBuilder(256);
-			var inText = source;
-			for (var cp = 0; cp < inText.Length; ++cp)
+			for (var cp = 0; cp < source.Length; ++cp)
 			{
-				var c = inText[cp];
+				var c = source[cp];
 				outText.Append(c);
 			}
 			return outText.ToString();
