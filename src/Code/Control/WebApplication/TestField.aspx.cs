@@ -94,7 +94,7 @@ namespace Brimerel.Exactive.Licensing.WebApplication
 				this.TextBoxLicenseExactive.Visible = false;
 				return;
 			}
-            if (id == 0 || id == 281474976710655L)
+            if (id == 0 || id == 0xFFFFFFFFFFFFL)
             {
                 this.LabelLicense.Text = "The given instrument identification number is reserved.";
                 this.LabelLicense.CssClass = "Warning";
